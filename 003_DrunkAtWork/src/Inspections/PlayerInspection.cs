@@ -66,6 +66,7 @@ namespace DrunkAtWork.Inspections
         public void Choose(Pocket pocket)=>ChooseRpc(State.Token,pocket);
         [Rpc(SendTo.Server,RequireOwnership=true)] void BeginRpc(ulong incident,NetworkObjectReference target,Vector3 direction)=>Respond(session.Inspections.Begin(this,incident,target,direction),"Inspection requested. Worker must stand still.");
         [Rpc(SendTo.Server,RequireOwnership=true)] void CancelRpc(ulong token)=>Respond(session.Inspections.Cancel(this,token),"Inspection cancelled.");
+        [Rpc(SendTo.Server,RequireOwnership=true)] void ChooseRpc(ulong token,Pocket pocket)=>Respond(session.Inspections.Choose(this,token,pocket),"Pocket inspected.");
         /// <summary>
         /// Every rejection gets the same generic message.
         /// </summary>

@@ -49,7 +49,7 @@ namespace DrunkAtWork.Interaction
       // Cooldown timing uses server time only, so client clocks have no effect on it.
       double now = NetworkManager.ServerTime.Time;
       InteractionResult result = LampRules.TryToggle(state.Value, expectedRevision, now, nextAllowedTime, out LampState updated);
-      if (result == InteractionResult.Accepted)
+      if (result == InteractionResult.Changed)
       {
         state.Value = updated;
         // The clamp covers negative values set from code, since Min(0) only limits the inspector.

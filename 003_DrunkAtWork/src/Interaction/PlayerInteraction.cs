@@ -81,6 +81,21 @@ namespace DrunkAtWork.Interaction
       ReceiveResultRpc(result);
     }
 
+    [Rpc(SendTo.Owner)]
+    private void ReceiveResultRpc(InteractionResult result)
+    {
+      // Each result gets a short message, shown for 2 seconds of unscaled time.
+      feedback = result switch
+      {
+        InteractionResult.Changed => "Done.",
+        InteractionResult.OutOfReach => "Out of reach: move closer and keep it in sight.",
+        InteractionResult.StaleState => "It changed before your request arrived. Try again.",
+        InteractionResult.CoolingDown => "Too fast. Wait a moment.",
+        _ => "Nothing to use there.",
+      };
+      feedbackUntil = Time.unscaledTime + 2;
+    }
+
     private void OnGUI()
     {
       if (!IsSpawned || !IsOwner || PlayerRestrictions.GameplayBlocked(this) || Application.isBatchMode || Cursor.lockState != CursorLockMode.Locked) { return; }

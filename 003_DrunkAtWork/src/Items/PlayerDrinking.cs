@@ -51,7 +51,7 @@ namespace DrunkAtWork.Items
         {
             // With a drink in hand the pocket item is exchanged for it; with an empty hand it is
             // only taken out. A stale pocket revision fails either way.
-            PocketItem retrieved; bool ok = Worker(handRevision) && !IsDrinking && (HasHeld ? pockets.ServerExchange(id, held, pocketRevision, out retrieved) : pockets.ServerRetrieve(id, pocketRevision, out retrieved));
+            PocketItem retrieved = default; bool ok = Worker(handRevision) && !IsDrinking && (HasHeld ? pockets.ServerExchange(id, held, pocketRevision, out retrieved) : pockets.ServerRetrieve(id, pocketRevision, out retrieved));
             if (ok) { held = retrieved; Publish(false); }
             ReplyRpc(ok, ok ? "Item in hand." : "Cannot retrieve: pocket space or inventory changed.");
         }
@@ -210,6 +210,51 @@ namespace DrunkAtWork.Items
 
         public void Retrieve(ulong id) => RetrieveRpc(id, pockets.Revision, State.Revision);
         public void Send(HandCommand command) => HandRpc(command, State.Revision, pockets.Revision);
+
+        [Rpc(SendTo.Server, RequireOwnership = true)]
+        private void HandRpc(HandCommand command, uint handRevision, uint pocketRevision)
+        {
+            bool ok = Worker(handRevision) && HasHeld;
+            string message;
+            switch (command)
+            {
+                case HandCommand.Drink:
+                    // The gain is fixed when the drink starts; Update applies it on completion.
+                    AlcoholDefinition definition = session.AlcoholDefinition;
+                    ok = ok && action.TryStart(held.InstanceId, NetworkManager.ServerTime.Time, definition.DrinkDurationSeconds);
+                    if (ok) { gain = definition.DrunkennessGain; Publish(true); }
+                    message = ok ? "Drinking... C / Esc to cancel." : "Cannot drink right now.";
+                    break;
+                case HandCommand.Cancel:
+                    ok = ok && IsDrinking;
+                    if (ok) { action.Cancel(); Publish(false); }
+                    message = ok ? "Drink cancelled." : "Nothing to cancel.";
+                    break;
+                case HandCommand.Drop:
+                    if (ok) { session.SpawnAlcohol(held.InstanceId, pockets.ServerGroundDropPosition()); ClearHand(); }
+                    message = ok ? "Dropped." : "Cannot drop right now.";
+                    break;
+                default:
+                    Pocket pocket = command == HandCommand.StoreLeft ? Pocket.Left : Pocket.Right;
+                    ok = ok && Store(pocket, -1, pocketRevision);
+                    message = ok ? $"Stored in the {pocket.ToString().ToLowerInvariant()} pocket." : "Cannot store: pocket space or inventory changed.";
+                    break;
+            }
+            ReplyRpc(ok, message);
+        }
+
+        [Rpc(SendTo.Server, RequireOwnership = true)]
+        private void StoreAtRpc(Pocket destination, int position, uint handRevision, uint pocketRevision)
+        {
+            bool ok = Worker(handRevision) && HasHeld && Store(destination, position, pocketRevision);
+            ReplyRpc(ok, ok ? $"Stored in the {destination.ToString().ToLowerInvariant()} pocket." : "Cannot store: pocket space or inventory changed.");
+        }
+
+        private bool Store(Pocket pocket, int position, uint pocketRevision)
+        {
+            if (!pockets.ServerReturn(held, pocket, pocketRevision, position)) return false;
+            held = default; Publish(false); return true;
+        }
         [Rpc(SendTo.Owner)] private void ReplyRpc(bool accepted, string message) { feedback = message; feedbackUntil = Time.unscaledTime + 2; }
         public override void OnNetworkDespawn() { if (player != null) player.Role.OnValueChanged -= RoleChanged; action.Cancel(); if (visual != null) Destroy(visual); }
     }

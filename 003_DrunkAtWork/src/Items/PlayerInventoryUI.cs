@@ -42,7 +42,7 @@ namespace DrunkAtWork.Items
             // camera.
             if (!player.IsSpawned || !player.IsOwner || player.ViewCamera == null) return;
             if (canvas == null) Build();
-            EnsureEventSystem(); bool visible = player.Role.Value is PlayerRoleType.Employee && !player.IsTerminated && !player.WorkdayGameplayBlocked; canvas.gameObject.SetActive(visible);
+            EnsureEventSystem(); bool visible = player.Role.Value is PlayerRole.Worker && !player.IsTerminated && !player.WorkdayGameplayBlocked; canvas.gameObject.SetActive(visible);
             if (!visible) { if (IsOpen) SetOpen(false); return; }
             Keyboard keyboard = Keyboard.current;
             bool locked = PlayerRestrictions.InventoryLocked(this);

@@ -206,6 +206,14 @@ namespace DrunkAtWork.Items
         }
 
 
+        [Rpc(SendTo.Server, RequireOwnership = true)]
+        void MoveItemRpc(ulong id, Pocket destination, int position, uint expected)
+        {
+            bool ok = WorkerRequest(expected) && inventory.TryMove(id, destination, position);
+            if (ok) Publish();
+            ResultRpc(ok, ok ? "Item moved." : "Cannot move: pocket space or inventory changed.");
+        }
+
         [Rpc(SendTo.Owner)]
         void ResultRpc(bool accepted, string message)
         {

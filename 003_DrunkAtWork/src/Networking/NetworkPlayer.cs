@@ -11,7 +11,7 @@ namespace DrunkAtWork.Networking
     public sealed class NetworkPlayer : NetworkBehaviour
     {
         public const float EyeHeight = 1.6f;
-        public readonly NetworkVariable<PlayerRole> Role = new(PlayerRole.Employee);
+        public readonly NetworkVariable<PlayerRole> Role = new(PlayerRole.Worker);
         public readonly NetworkVariable<int> SeatIndex = new(-1);
         [SerializeField] private float movementSpeed = 4.0f;
         [SerializeField] private float lookSensitivity = 0.12f;

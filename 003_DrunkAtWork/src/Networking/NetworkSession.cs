@@ -80,7 +80,7 @@ namespace DrunkAtWork.Networking
             inTrayPrefab = source; outTrayPrefab = destination; documentPrefab = document;
         }
 
-        public void RegisterStation(TaskStation station) => _ = station.Kind == StationKind.Source ? InTray = station : OutTray = station;
+        public void RegisterStation(TaskStation station) => _ = station.Kind == TaskStationKind.InTray ? InTray = station : OutTray = station;
 
         public WorldTaskDocument SpawnTaskDocument(PlayerOfficeTask worker, uint taskId, Vector3 position)
         {

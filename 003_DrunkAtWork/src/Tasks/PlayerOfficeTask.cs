@@ -68,7 +68,7 @@ namespace DrunkAtWork.Tasks
             TaskStation station = hit.GetComponentInParent<TaskStation>();
             WorldTaskDocument document = hit.GetComponentInParent<WorldTaskDocument>();
             if (station != null && station.IsSpawned)
-                Prompt = station.Kind == StationKind.InTray ? Assignment.Active ? "Delivery already active — take your folder to OUT" : drinking.HasHeld ? "Store the held item before taking a folder" : $"E — Take delivery ({station.Definition.DeadlineSeconds:0}s / +{station.Definition.ProductivityReward})" : IsCarrying ? "E — Deliver folder" : "OUT tray — bring your delivery folder here";
+                Prompt = station.Kind == TaskStationKind.InTray ? Assignment.Active ? "Delivery already active — take your folder to OUT" : drinking.HasHeld ? "Store the held item before taking a folder" : $"E — Take delivery ({station.Definition.DeadlineSeconds:0}s / +{station.Definition.ProductivityReward})" : IsCarrying ? "E — Deliver folder" : "OUT tray — bring your delivery folder here";
             else if (document != null && document.IsSpawned) Prompt = "E — Pick up delivery folder";
             else return;
             if (keyboard != null && keyboard.eKey.wasPressedThisFrame)
