@@ -170,7 +170,8 @@ namespace UnityEngine
             if (view == null) return "crosshair: no camera";
             var hit = Physics.RaycastAll(view.transform.position, view.transform.forward, 100f, ~0, QueryTriggerInteraction.Ignore)
                 .Where(h => !h.collider.transform.IsChildOf(view.transform.root)).OrderBy(h => h.distance).ToArray();
-            return hit.Length == 0 ? "crosshair: nothing" : $"crosshair: {hit[0].collider.gameObject.name} at {hit[0].distance:0.00} m";
+            return (hit.Length == 0 ? "crosshair: nothing" : $"crosshair: {hit[0].collider.gameObject.name} at {hit[0].distance:0.00} m") +
+                $", seen from {view.transform.position}";
         }
     }
 }

@@ -30,7 +30,8 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
-        public string name { get; set; } = string.Empty;
+        string objectName = string.Empty;
+        public virtual string name { get => objectName; set => objectName = value; }
 
         public static bool operator ==(Object a, Object b)
         {
@@ -102,7 +103,6 @@ namespace UnityEngine
         {
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
-            component.name = name;
             components.Add(component);
             World.Components.Add(component);
             return component;
@@ -142,12 +142,19 @@ namespace UnityEngine
         internal bool awake;
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        /// <summary>Activity counts from this object down, so a prefab kept under an inactive holder
+        /// finds its own children as a prefab asset does.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
-            gameObject.Subtree().Where(g => includeInactive || g.activeInHierarchy)
-                .SelectMany(g => g.components.Where(c => !c.destroyed).OfType<T>()).ToArray();
+            Below(gameObject, includeInactive).SelectMany(g => g.components.Where(c => !c.destroyed).OfType<T>()).ToArray();
+
+        static IEnumerable<GameObject> Below(GameObject root, bool includeInactive) =>
+            includeInactive || root.activeSelf
+                ? root.transform.children.SelectMany(child => Below(child.gameObject, includeInactive)).Prepend(root)
+                : Enumerable.Empty<GameObject>();
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent)

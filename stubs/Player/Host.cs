@@ -70,7 +70,8 @@ namespace Player
                 case "hold": Keyboard.current[words[1]].Set(true); Frames(1); return string.Empty;
                 case "release": Keyboard.current[words[1]].Set(false); Frames(1); return string.Empty;
                 case "click": Mouse.current.leftButton.Set(true); Frames(1); Mouse.current.leftButton.Set(false); Frames(1); return string.Empty;
-                case "look": Mouse.current.Move(new Vector2(Number(words[1]), Number(words[2]))); Frames(1); return string.Empty;
+                // The frame that moves the mouse, then frames until the body has sent its new heading.
+                case "look": Mouse.current.Move(new Vector2(Number(words[1]), Number(words[2]))); Frames(4); return string.Empty;
                 case "button": return Then(Display.Click(peer, rest), "no button: " + rest);
                 case "toggle": return Then(Display.FlipToggle(peer, rest), "no toggle: " + rest);
                 case "field": return Then(Display.Type(peer, int.Parse(words[1]), rest.Substring(words[1].Length).Trim()), "no field " + words[1]);
