@@ -1,6 +1,7 @@
 // Stand-in for the engine's immediate-mode GUI (UnityEngine.GUI, GUILayout): nothing is drawn;
 // each call is recorded as a line of text on the current peer's screen, and the player's
 // button, toggle and field commands answer the matching call on the next frame.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -170,8 +171,11 @@ namespace UnityEngine
             if (view == null) return "crosshair: no camera";
             var hit = Physics.RaycastAll(view.transform.position, view.transform.forward, 100f, ~0, QueryTriggerInteraction.Ignore)
                 .Where(h => !h.collider.transform.IsChildOf(view.transform.root)).OrderBy(h => h.distance).ToArray();
+            var forward = view.transform.forward;
+            var yaw = MathF.Atan2(forward.x, forward.z) / Mathf.Deg2Rad;
+            var pitch = -MathF.Asin(Mathf.Clamp(forward.y, -1, 1)) / Mathf.Deg2Rad;
             return (hit.Length == 0 ? "crosshair: nothing" : $"crosshair: {hit[0].collider.gameObject.name} at {hit[0].distance:0.00} m") +
-                $", seen from {view.transform.position}";
+                $", seen from {view.transform.position} facing {(yaw + 360) % 360:0.0} yaw {pitch:0.0} pitch";
         }
     }
 }

@@ -145,7 +145,8 @@ namespace Player
             var manager = NetworkManager.Singleton;
             World.CurrentPeer = NetworkManager.ServerClientId;
             if (manager == null || !manager.DisconnectRemote(client)) return "no client " + client;
-            Frames(1);
+            // The frame whose end destroys what it owned, then one that draws the session without it.
+            Frames(2);
             return "client " + client + " left";
         }
 
