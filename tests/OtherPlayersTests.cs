@@ -108,6 +108,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ManagerWinsWhenTheWorkersAreFired()
+        {
+            using var game = new PlayerRun(ManagerHost + 47039);
+            game.Send("frames 2", "connect", "button Start 3-minute test day (2+ players)");
+            foreach (var beer in new[] { 7, 6, 5 }) WitnessedDrinkThenTest(game, beer);
+            var output = game.Send("screen");
+            Assert.Contains("DAY 1 — MANAGER WINS", output);
+            Assert.Contains("Legitimately fired: 1 / 1 original workers", output);
+            Assert.Contains("Worker 2   0 / 30 pts   FIRED", output);
+        }
+
+        [Fact]
         public void PocketInspectionAfterAMissedDelivery()
         {
             using var game = new PlayerRun(ManagerHost + 47036);

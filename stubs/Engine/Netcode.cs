@@ -91,7 +91,11 @@ namespace Unity.Netcode
         UnityTransport Transport => GetComponent<UnityTransport>();
 
         void Awake() => Singleton = this;
-        void OnDestroy() { if (Singleton == this) Singleton = null; socket?.Dispose(); }
+        void OnDestroy()
+        {
+            if (IsListening) FinishShutdown();
+            if (Singleton == this) Singleton = null;
+        }
 
         public void AddNetworkPrefab(GameObject prefab) => prefabs.Add(prefab);
 
@@ -178,7 +182,12 @@ namespace Unity.Netcode
                 Shutdown();
                 return;
             }
-            if (!ShutdownInProgress) return;
+            if (ShutdownInProgress) FinishShutdown();
+        }
+
+        void FinishShutdown()
+        {
+            ShutdownInProgress = true;
             foreach (var networkObject in Spawned.Values.ToArray()) networkObject.Despawn();
             var wasHost = IsHost;
             clients.Clear();
@@ -190,7 +199,6 @@ namespace Unity.Netcode
             IsServer = IsHost = IsClient = IsListening = ShutdownInProgress = false;
         }
 
-        internal void TransportFailed() => OnTransportFailure?.Invoke();
     }
 
     public class NetworkObject : MonoBehaviour

@@ -42,6 +42,7 @@ namespace Player
             Application.isPlaying = false;
             World.DestroyPlayObjects();
             UnityServices.Reset();
+            foreach (var asset in sessionAssets.Values) asset.Session = null;
             Cursor.Peers.Clear();
             peer = 0;
         }
