@@ -23,8 +23,7 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock
     {
-        public Color LastColor { get; private set; }
-        public void SetColor(string property, Color color) => LastColor = color;
+        public void SetColor(string property, Color color) { }
     }
 
     public class Renderer : Component
@@ -32,8 +31,7 @@ namespace UnityEngine
         [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public Material sharedMaterial { get; set; }
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public MaterialPropertyBlock PropertyBlock { get; private set; }
-        public void SetPropertyBlock(MaterialPropertyBlock block) => PropertyBlock = block;
+        public void SetPropertyBlock(MaterialPropertyBlock block) { }
     }
 
     public sealed class MeshRenderer : Renderer { }

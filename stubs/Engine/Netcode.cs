@@ -248,8 +248,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner => IsSpawned && OwnerClientId == World.CurrentPeer;
         public ulong OwnerClientId => NetworkObject.OwnerClientId;
         public ulong NetworkObjectId => NetworkObject.NetworkObjectId;

@@ -36,8 +36,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
 
@@ -47,8 +45,6 @@ namespace UnityEngine
             var s = lossyScale;
             return new Vector3(p.x / s.x, p.y / s.y, p.z / s.z);
         }
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 

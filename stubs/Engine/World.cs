@@ -124,13 +124,10 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time => (float)World.GameTime;
         public static float unscaledTime => (float)World.GameTime;
-        public static float deltaTime => World.FrameSeconds;
         public static float unscaledDeltaTime => World.FrameSeconds;
         public static float realtimeSinceStartup => (float)World.GameTime;
         public static float fixedDeltaTime => .02f;
-        public static int frameCount => World.FrameCount;
     }
 
     public enum RuntimePlatform { LinuxPlayer, WindowsPlayer, OSXPlayer, WebGLPlayer }
