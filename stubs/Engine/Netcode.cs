@@ -64,7 +64,6 @@ namespace Unity.Netcode
 
         internal readonly Dictionary<ulong, NetworkObject> Spawned = new();
         readonly Dictionary<ulong, NetworkClient> clients = new();
-        readonly List<GameObject> prefabs = new();
         ulong nextObjectId = 1, nextClientId = 1;
         double startedAt, clientGivesUpAt = double.MaxValue;
         UdpClient socket;
@@ -97,7 +96,8 @@ namespace Unity.Netcode
             if (Singleton == this) Singleton = null;
         }
 
-        public void AddNetworkPrefab(GameObject prefab) => prefabs.Add(prefab);
+        /// <summary>Every peer shares this process, so prefabs need no registration.</summary>
+        public void AddNetworkPrefab(GameObject prefab) { }
 
         public bool StartHost()
         {
@@ -116,7 +116,7 @@ namespace Unity.Netcode
             IsServer = IsHost = IsClient = IsListening = true;
             startedAt = World.GameTime;
             DisconnectReason = string.Empty;
-            if (Connect(ServerClientId, NetworkConfig.ConnectionData, out _) < 0) return true;
+            Connect(ServerClientId, NetworkConfig.ConnectionData, out _);
             return true;
         }
 
@@ -236,8 +236,11 @@ namespace Unity.Netcode
             foreach (var behaviour in Behaviours) behaviour.Message(behaviour.OnNetworkDespawn);
             IsSpawned = false;
             var manager = NetworkManager;
-            manager.Spawned.Remove(NetworkObjectId);
-            foreach (var client in manager.ConnectedClients.Values) if (client.PlayerObject == this) client.PlayerObject = null;
+            if (manager != null)
+            {
+                manager.Spawned.Remove(NetworkObjectId);
+                foreach (var client in manager.ConnectedClients.Values) if (client.PlayerObject == this) client.PlayerObject = null;
+            }
             if (destroy) Destroy(gameObject);
         }
     }
