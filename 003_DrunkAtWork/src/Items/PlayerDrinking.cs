@@ -237,7 +237,7 @@ namespace DrunkAtWork.Items
                 default:
                     Pocket pocket = command == HandCommand.StoreLeft ? Pocket.Left : Pocket.Right;
                     ok = ok && Store(pocket, -1, pocketRevision);
-                    message = ok ? $"Stored in the {pocket.ToString().ToLowerInvariant()} pocket." : "Cannot store: pocket space or inventory changed.";
+                    message = StoreMessage(ok, pocket);
                     break;
             }
             ReplyRpc(ok, message);
@@ -247,8 +247,11 @@ namespace DrunkAtWork.Items
         private void StoreAtRpc(Pocket destination, int position, uint handRevision, uint pocketRevision)
         {
             bool ok = Worker(handRevision) && HasHeld && Store(destination, position, pocketRevision);
-            ReplyRpc(ok, ok ? $"Stored in the {destination.ToString().ToLowerInvariant()} pocket." : "Cannot store: pocket space or inventory changed.");
+            ReplyRpc(ok, StoreMessage(ok, destination));
         }
+
+        private static string StoreMessage(bool ok, Pocket pocket) =>
+            ok ? $"Stored in the {pocket.ToString().ToLowerInvariant()} pocket." : "Cannot store: pocket space or inventory changed.";
 
         private bool Store(Pocket pocket, int position, uint pocketRevision)
         {
