@@ -88,6 +88,11 @@ namespace Tests
             var sessions = game.Send("services.multiplayer list_sessions");
             Assert.Equal(new[] { "Lobby", "Guest", "Either", "Other" }.OrderBy(s => s), Regex.Matches(sessions, "\"SessionType\":\"([^\"]+)\"").Select(m => m.Groups[1].Value).OrderBy(s => s));
             Assert.Contains("\"SessionType\":\"Lobby\",\"Id\":\"" + id + "\",\"Code\":\"" + code + "\",\"Name\":\"Session\",\"Type\":\"Lobby\",\"State\":\"Connected\",\"IsHost\":true,\"IsServer\":true,\"PlayerCount\":3", sessions);
+            // Play Mode again starts the parts afresh and leaves only what Edit Mode made.
+            game.Send("editor.playmode stop", "scene add-session-connector Desk/Edit Create Assets/Sessions/Desk.asset", "editor.playmode start", "frames 2",
+                "scene add-session-connector Desk/PlayTime Create Assets/Sessions/Desk.asset", "editor.playmode stop", "editor.playmode start", "frames 5");
+            Assert.Equal("\"Initialized\"\ntrue\n", game.Send("services.core get_initialization_state", "services.authentication get_signed_in"));
+            Assert.Contains("\"SessionType\":\"Desk\",", game.Send("services.multiplayer run_session_connector"));
         }
     }
 }

@@ -182,7 +182,8 @@ namespace Tests
             Assert.Contains("Watching Worker 3", game.Send("press right", "screen"));
             Assert.Contains("Watching Manager 1", game.Send("press left", "screen"));
             Assert.Contains("Player 2 — Fired (spectating)", game.Send("peer 0", "press escape", "screen"));
-            // The held and the pocketed beer lie 0.9 m ahead of where the worker stood.
+            // The held beer, dropped first, lies 0.9 m ahead of where the worker stood; it blocks the
+            // pocketed one's way there, so that one lies just above where the worker stood.
             float ahead = worker.yaw * System.MathF.PI / 180;
             game.Send("button Resume mouse look");
             game.AimAt(worker.x + .9f * System.MathF.Sin(ahead), .1f, worker.z + .9f * System.MathF.Cos(ahead));

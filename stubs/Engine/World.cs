@@ -100,7 +100,7 @@ namespace UnityEngine
         /// <summary>Leaves Play Mode: everything made while playing is destroyed.</summary>
         public static void DestroyPlayObjects()
         {
-            foreach (var gameObject in PlayObjects.Where(g => g.transform.parent == null).ToArray()) Object.Destroy(gameObject);
+            foreach (var gameObject in PlayObjects.ToArray()) Object.Destroy(gameObject);
             DestroyPending();
         }
     }

@@ -37,6 +37,17 @@ namespace Player
                 method.Invoke(null, null);
         }
 
+        /// <summary>Entering Play Mode again reloads the scripts' domain: the parts' static fields start from their initial values.</summary>
+        void ReloadDomain()
+        {
+            foreach (var type in parts.SelectMany(a => a.GetTypes()).Where(t => !t.ContainsGenericParameters))
+            {
+                foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
+                    field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                type.TypeInitializer?.Invoke(null, null);
+            }
+        }
+
         void ExitPlayMode()
         {
             Application.isPlaying = false;
@@ -82,7 +93,7 @@ namespace Player
                 case "connect": return Connect(words.Skip(1).ToArray(), rest);
                 case "disconnect": return Disconnect(ulong.Parse(words[1]));
                 case "editor.playmode" when words.Length > 1 && words[1] == "start":
-                    if (!Application.isPlaying) EnterPlayMode();
+                    if (!Application.isPlaying) { ReloadDomain(); EnterPlayMode(); }
                     return "Play Mode";
                 case "editor.playmode" when words.Length > 1 && words[1] == "stop":
                     if (Application.isPlaying) ExitPlayMode();
