@@ -25,24 +25,25 @@ namespace Player
     {
         static readonly string[] Parts = { "001_UnityServicesAuthenticationCli", "002_UnityServicesMultiplayerCli", "003_DrunkAtWork", "004_UnityServicesCoreCli" };
         static readonly JsonSerializerOptions Json = new() { Converters = { new JsonStringEnumConverter() } };
-        readonly Assembly[] parts = Parts.Select(Assembly.Load).ToArray();
+        const BindingFlags Statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        static readonly Type[] Types = Parts.Select(Assembly.Load).SelectMany(a => a.GetTypes()).ToArray();
+        static readonly MethodInfo[] StaticMethods = Types.SelectMany(t => t.GetMethods(Statics)).ToArray();
         readonly Dictionary<string, MultiplayerSession> sessionAssets = new();
         ulong peer;
 
         public void EnterPlayMode()
         {
             Application.isPlaying = true;
-            foreach (var method in parts.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute))))
+            foreach (var method in StaticMethods.Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute))))
                 method.Invoke(null, null);
         }
 
         /// <summary>Entering Play Mode again reloads the scripts' domain: the parts' static fields start from their initial values.</summary>
         void ReloadDomain()
         {
-            foreach (var type in parts.SelectMany(a => a.GetTypes()).Where(t => !t.ContainsGenericParameters))
+            foreach (var type in Types.Where(t => !t.ContainsGenericParameters))
             {
-                foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
+                foreach (var field in type.GetFields(Statics).Where(f => !f.IsLiteral && !f.IsInitOnly))
                     field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
                 type.TypeInitializer?.Invoke(null, null);
             }
@@ -193,8 +194,7 @@ namespace Player
         /// <summary>Runs a [CliGroupCommand] method: its snake_case name, args by [CliArg] name.</summary>
         string Command(string group, string name, string[] args)
         {
-            var method = parts.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .FirstOrDefault(m => m.GetCustomAttribute<CliGroupCommandAttribute>()?.Group == group && Snake(m.Name) == name);
+            var method = StaticMethods.FirstOrDefault(m => m.GetCustomAttribute<CliGroupCommandAttribute>()?.Group == group && Snake(m.Name) == name);
             if (method == null) return $"unknown command: {group} {name}";
             var values = new Dictionary<string, string>();
             for (var i = 0; i + 1 < args.Length; i += 2) values[args[i].TrimStart('-')] = args[i + 1];
