@@ -134,9 +134,8 @@ public sealed class ConnectionMenu : MonoBehaviour
 
     void BeginHost(PlayerRole role)
     {
-        // A port that does not parse, or is zero, never reaches Host; it goes to Join with an
-        // empty address.
-        if (!ushort.TryParse(port, out var parsed) || parsed == 0) { session.Join(string.Empty, port); return; }
+        // A port that does not parse reads as zero, which Host refuses.
+        ushort.TryParse(port, out var parsed);
         session.Host(role, parsed, allowLan);
     }
 }
