@@ -137,7 +137,7 @@ namespace DrunkAtWork.Breathalyzer
         /// <summary>
         /// The eye sits 1.6 units above the transform and the body 1 unit above it.
         /// </summary>
-        private static Vector3 Eye(PlayerBreathalyzer actor) => actor.transform.position + Vector3.up * 1.6f;
+        private static Vector3 Eye(PlayerBreathalyzer actor) => actor.transform.position + Vector3.up * NetworkPlayer.EyeHeight;
         private static Vector3 Body(PlayerBreathalyzer actor) => actor.transform.position + Vector3.up;
 
         private void Update()

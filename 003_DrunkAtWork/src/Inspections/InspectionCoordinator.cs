@@ -186,7 +186,7 @@ namespace DrunkAtWork.Inspections
     /// <summary>
     /// The eye height of 1.6 m matches the server ray origin in PlayerInteraction.
     /// </summary>
-    private static Vector3 Eye(PlayerInspection player) => player.transform.position + Vector3.up * 1.6f;
+    private static Vector3 Eye(PlayerInspection player) => player.transform.position + Vector3.up * NetworkPlayer.EyeHeight;
     public static Vector3 BodyPoint(PlayerInspection player) => player.transform.position + Vector3.up;
 
     private void PublishState()

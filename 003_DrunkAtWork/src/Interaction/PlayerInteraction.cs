@@ -74,7 +74,7 @@ namespace DrunkAtWork.Interaction
       {
         // The server ray starts 1.6 m above the player's pivot rather than at the client camera.
         // If it reaches no lamp, or a different one, the request counts as out of reach.
-        if (!TryFindLamp(new(transform.position + Vector3.up * 1.6f, lookDirection), interactionRange, transform, out NetworkLamp hitLamp) || hitLamp != sentLamp) { result = InteractionResult.OutOfReach; }
+        if (!TryFindLamp(new(transform.position + Vector3.up * NetworkPlayer.EyeHeight, lookDirection), interactionRange, transform, out NetworkLamp hitLamp) || hitLamp != sentLamp) { result = InteractionResult.OutOfReach; }
         else { result = sentLamp.TryToggle(expectedRevision); }
       }
       // The sender always gets a result, including for rejected or malformed requests.

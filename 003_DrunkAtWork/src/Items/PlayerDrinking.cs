@@ -66,7 +66,7 @@ namespace DrunkAtWork.Items
             {
                 // The server repeats the sight check from eye height along the client's direction,
                 // so a pickup out of range or behind cover fails.
-                Ray ray = new(transform.position + Vector3.up * 1.6f, direction);
+                Ray ray = new(transform.position + Vector3.up * NetworkPlayer.EyeHeight, direction);
                 Collider hit = PlayerInteraction.FindHit(ray, GetComponent<PlayerInteraction>().InteractionRange, transform);
                 if (hit != null && hit.GetComponentInParent<WorldAlcohol>() == item)
                 {

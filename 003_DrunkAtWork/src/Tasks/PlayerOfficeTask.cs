@@ -90,7 +90,7 @@ namespace DrunkAtWork.Tasks
                 // The server re-casts from an assumed eye height along the client's direction
                 // instead of trusting the client's hit, and the hit must belong to the requested
                 // object.
-                Collider hit = PlayerInteraction.FindHit(new Ray(transform.position + Vector3.up * 1.6f, direction), GetComponent<PlayerInteraction>().InteractionRange, transform);
+                Collider hit = PlayerInteraction.FindHit(new Ray(transform.position + Vector3.up * NetworkPlayer.EyeHeight, direction), GetComponent<PlayerInteraction>().InteractionRange, transform);
                 if (hit != null && hit.GetComponentInParent<NetworkObject>() == networkObject)
                 {
                     double now = NetworkManager.ServerTime.Time;
