@@ -18,7 +18,7 @@ namespace DrunkAtWork.Items
         /// </summary>
         private readonly NetworkVariable<HeldDrinkState> state = new(default, NetworkVariableReadPermission.Everyone);
         private readonly DrinkAction action = new();
-        [SerializeField, Min(.05f)] private float pocketHoldSeconds = .35f;
+        [SerializeField, Min(.05f)] private float pocketHoldSeconds = InventoryControlRules.DefaultHoldSeconds;
         private NetworkPlayer player; private PlayerPockets pockets; private WorkerDrunkenness meter; private NetworkSession session;
         private PocketItem held; private float gain; private GameObject visual; private string feedback; private float feedbackUntil, qPressedAt = -1f;
         private ulong qItem; private uint qRevision;

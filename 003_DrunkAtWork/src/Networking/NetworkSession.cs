@@ -375,7 +375,7 @@ namespace DrunkAtWork.Networking
             // Ids restart at 1 on every batch. A sandbox reset despawns all alcohol first, so ids
             // stay unique among spawned drinks.
             nextItemId = 1;
-            for (var index = 0; index < 8; index++)
+            for (var index = 0; index < MapLayout.RequiredDrinkPoints; index++)
             {
                 SpawnAlcohol(nextItemId++,
                     layout != null ? layout.Drink(index) : new Vector3(
