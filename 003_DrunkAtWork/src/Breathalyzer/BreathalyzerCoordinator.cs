@@ -61,9 +61,8 @@ namespace DrunkAtWork.Breathalyzer
             if (!CanSee(actor, observed, direction, actor.Rules.WitnessReach)) return false;
             PlayerDrinking drinking = observed.GetComponent<PlayerDrinking>();
             if (!drinking.IsDrinking || drinking.State.Revision != revision || Now >= drinking.State.FinishAt) return false;
-            float lifetime = actor.Rules.GrantLifetime;
             bool created = book.TryWitness(observed.NetworkObjectId, observed.OwnerClientId, observed.Player.SeatIndex.Value,
-                revision, Now, lifetime);
+                revision, Now, actor.Rules.GrantLifetime);
             if (created) PublishGrants();
             return created;
         }

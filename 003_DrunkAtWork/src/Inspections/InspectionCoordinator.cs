@@ -59,9 +59,8 @@ namespace DrunkAtWork.Inspections
       // mismatched notices are ignored.
       if (!ServerRunning || !worker.IsSpawned || PlayerRestrictions.IsTerminated(worker) || worker.GetComponent<NetworkPlayer>().Role.Value != PlayerRole.Worker || notice.WorkerClientId != worker.OwnerClientId ||
           notice.TaskId != worker.Assignment.Id || worker.Assignment.Phase != DeliveryPhase.Failed) { return; }
-      float lifetime = session.InspectionSettings.GrantLifetimeSeconds;
       // Grants are republished only when a new one was issued.
-      if (book.TryIssue(notice.IncidentId, worker.NetworkObjectId, worker.OwnerClientId, notice.Seat, Now, lifetime)) { PublishGrants(); }
+      if (book.TryIssue(notice.IncidentId, worker.NetworkObjectId, worker.OwnerClientId, notice.Seat, Now, session.InspectionSettings.GrantLifetimeSeconds)) { PublishGrants(); }
     }
 
     public bool Begin(PlayerInspection manager, ulong incident, NetworkObjectReference target, Vector3 direction)

@@ -190,9 +190,8 @@ namespace DrunkAtWork.Items
         bool Drop(ulong id)
         {
             if (!inventory.TryFind(id, out PocketItem item)) return false;
-            Vector3 position = ServerDropPosition();
             // Uses the unprojected drop point, not the ground point.
-            session.SpawnAlcohol(item.InstanceId, position);
+            session.SpawnAlcohol(item.InstanceId, ServerDropPosition());
             return inventory.TryRemove(id);
         }
 

@@ -139,10 +139,9 @@ namespace DrunkAtWork.Networking
             if (!CanStart()) return false;
             // ushort already caps the port at 65535, so only zero needs rejecting.
             if (port == 0) { Message = "Choose a port between 1 and 65535."; return false; }
-            var maximum = matchRules.Rules.MaximumPlayers;
             // The roster must exist before StartHost, because the host's own connection also goes
             // through ApproveConnection.
-            roster = new SessionRoster(maximum, role);
+            roster = new SessionRoster(matchRules.Rules.MaximumPlayers, role);
             // The host connects to itself on loopback. LAN mode listens on all interfaces,
             // otherwise only on loopback.
             PrepareConnection(port, "127.0.0.1", allowLan ? "0.0.0.0" : "127.0.0.1");

@@ -96,7 +96,7 @@ namespace DrunkAtWork.Tasks
                     double now = NetworkManager.ServerTime.Time;
                     if (networkObject.TryGetComponent(out TaskStation station))
                     {
-                        if (station == session.InTray && station.Definition.IsValid) { float deadline = station.Definition.DeadlineSeconds; ok = task.TryStart(expected, now, deadline, station.Definition.ProductivityReward); message = ok ? "Delivery accepted. Bring the folder to OUT." : "Finish the current delivery first."; }
+                        if (station == session.InTray && station.Definition.IsValid) { ok = task.TryStart(expected, now, station.Definition.DeadlineSeconds, station.Definition.ProductivityReward); message = ok ? "Delivery accepted. Bring the folder to OUT." : "Finish the current delivery first."; }
                         else if (station == session.OutTray && task.TryDeliver(expected, now, out int points)) { session.InTray.RecordCompletion(points); ok = true; message = $"Delivered! +{points} productivity."; }
                     }
                     else if (networkObject.TryGetComponent(out WorldTaskDocument worldDocument) && worldDocument == dropped && worldDocument.AssignedWorker == this && worldDocument.TaskId == task.State.Id && task.TryCollect(expected, now)) { RemoveDropped(); ok = true; message = "Folder recovered. The delivery deadline is unchanged."; }
