@@ -153,7 +153,7 @@ namespace DrunkAtWork.Breathalyzer
             // Everything is re-checked every frame. Here the server computes the view direction
             // toward the worker's body instead of trusting a client direction.
             if (!ValidManager(manager) || worker == null || !worker.IsSpawned || PlayerRestrictions.GameplayBlocked(worker) || worker.Player.Role.Value != PlayerRole.Worker
-                || !book.TryGet(grant.Id, worker.NetworkObjectId, Now, out BreathGrant contractedGrant)
+                || !book.TryGet(grant.Id, worker.NetworkObjectId, Now, out _)
                 || !CanSee(manager, worker, (Body(worker) - Eye(manager)).normalized, manager.Rules.TestReach))
             {
                 End("Breathalyzer interrupted or authorization expired. No result recorded.");

@@ -27,7 +27,7 @@ namespace DrunkAtWork.Breathalyzer
     public sealed class BreathGrantBook
     {
         private readonly InspectionGrantBook authorizations = new InspectionGrantBook();
-        private readonly System.Collections.Generic.Dictionary<(ulong object_, ulong client, uint revision), ulong> witnessed = new();
+        private readonly System.Collections.Generic.Dictionary<(ulong workerObject, ulong client, uint revision), ulong> witnessed = new();
         private readonly System.Collections.Generic.Dictionary<ulong, uint> revisions = new();
         private ulong nextId;
 

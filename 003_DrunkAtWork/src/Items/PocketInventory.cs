@@ -108,14 +108,14 @@ namespace DrunkAtWork.Items
             int index = items.FindIndex(item => item.InstanceId == id);
             if (index < 0 || incoming.InstanceId == 0 || incoming.DefinitionId < 1 ||
                 incoming.Units < 1 || items.Any(item => item.InstanceId == incoming.InstanceId)) return false;
-            PocketItem out0 = items[index];
+            PocketItem replaced = items[index];
             // The outgoing item's units are freed first. With capacity 5 fully used and an
             // outgoing item of 2 units, the incoming item may be up to 2 units.
-            if (incoming.Units > capacity - Used(out0.Pocket) + out0.Units) return false;
-            incoming.Pocket = out0.Pocket;
+            if (incoming.Units > capacity - Used(replaced.Pocket) + replaced.Units) return false;
+            incoming.Pocket = replaced.Pocket;
             // The incoming item takes the outgoing item's pocket and its exact list slot.
             items[index] = incoming;
-            outgoing = out0;
+            outgoing = replaced;
             Revision++;
             return true;
         }
@@ -128,9 +128,9 @@ namespace DrunkAtWork.Items
             // Maps a pocket ordinal to a list index. Past the end means just after the pocket's
             // last entry, and an empty pocket goes to the end of the list. For [L, R, L],
             // inserting R at position 1 lands at index 2.
-            int range = position < indexes.Length ? indexes[position]
+            int listIndex = position < indexes.Length ? indexes[position]
                 : indexes.Length != 0 ? indexes[indexes.Length - 1] + 1 : items.Count;
-            items.Insert(range, item);
+            items.Insert(listIndex, item);
         }
 
         public bool TryRemove(ulong id)
