@@ -51,7 +51,7 @@ namespace DrunkAtWork.Breathalyzer
             // The grant list is hidden while either a breathalyzer test or another inspection is
             // active.
             authorizationPanel.gameObject.SetActive(manager && ordinaryWork && !active && !result
-                && !GetComponent<DrunkAtWork.Inspections.PlayerInspection>().State.Active);
+                && !GetComponent<PlayerInspection>().State.Active);
             strikes.gameObject.SetActive(!manager && ordinaryWork && !active && !result
                 && !GetComponent<PlayerInventoryUI>().IsOpen);
             strikes.text = $"Strikes: {GetComponent<WorkerDiscipline>().Strikes} / {session.Rules.StrikesToTerminate}";

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace DrunkAtWork.Inspections
 {
-  /// <summary>Session-owned happy-path inspection authority.</summary>
+  /// <summary>Session-owned inspection authority.</summary>
   [RequireComponent(typeof(NetworkSession))]
   public sealed class InspectionCoordinator : MonoBehaviour
   {
